@@ -115,7 +115,7 @@ namespace RfidSdk
                     while ((report = TakeFrame(RFID_RESPONSE_NOTIFY, (byte)EnCommand.RFID_COMMAND_IDENTIFY_TAG)) != null)
                     {
                         int epcLen = report[3];
-                        if (report.Length < 5 + epcLen || !mTagBufferMutex.WaitOne(RFID_MAX_TAG_NUMBER, false))
+                        if (!mTagBufferMutex.WaitOne(RFID_MAX_TAG_NUMBER, false))
                         {
                             continue;
                         }
