@@ -63,10 +63,7 @@ namespace RfidSdk
 
         protected bool isEndThread;
         protected volatile bool start_inventory;
-        /// <summary>
-        /// This counter is static, so it is shared by every reader instance in the process.
-        /// </summary>
-        protected static int iCard = 0;
+        protected int iCard = 0;
 
         protected Mutex mModuleMutex = null;
         protected Mutex mTagBufferMutex = null;
@@ -238,8 +235,6 @@ namespace RfidSdk
 
         public byte[] RfidIdentifySingleTag()
         {
-            RfidClearRecvBuf();
-
             //[方向]  [长度][命令码][trype]              
             //主->模块  [A0] [03]	   [82]     [4]    [Check]	//iypt 0-tag   4-tagPlus
             //模块->主  [A0]   [Len]   [82]   [状态]  	[UL] [EPC/UID] [PC…] [Check]
@@ -260,13 +255,14 @@ namespace RfidSdk
             {
                 try
                 {
+                    RfidClearRecvBuf();
                     if (SendCmdData(bytes, i) == true)
                     {
                         int j = 0;
                         byte[] recvBuf = RfidReceivedData((byte)EnCommand.RFID_COMMAND_IDENTIFY_TAG, 1000);
                         if (recvBuf != null && recvBuf.Length > 5)
                         {
-                            serial = new byte[recvBuf[3]];
+                            serial = new byte[RFID_EPC_UNION_SIZE];
 
                             // A fixed 12 bytes (RFID_EPC_UNION_SIZE) are copied starting at reply
                             // index 4.
@@ -383,7 +379,6 @@ namespace RfidSdk
             temps[begin] = RfidCaculateCheckSum(temps, begin);
             begin++;
 
-            RfidClearRecvBuf();
             // The frame has already been built at this point. With the earlier check, a call with
             // a length of 0 still needs a 2-byte array here.
             if (bytes == null || bytes.Length < 2)

@@ -62,21 +62,11 @@ namespace RfidSdk
 
         protected override void RfidClearRecvBuf()
         {
-            // Some commands clear before they own the port, while ReceiveTag may be reading.
-            if (mModuleMutex != null && mModuleMutex.WaitOne(1000, false))
+            // Commands call this holding mModuleMutex, so ReceiveTag is not reading meanwhile.
+            mRecvCount = 0;
+            if (mSerialPort != null && mSerialPort.IsOpen)
             {
-                try
-                {
-                    mRecvCount = 0;
-                    if (mSerialPort != null && mSerialPort.IsOpen)
-                    {
-                        mSerialPort.DiscardInBuffer();
-                    }
-                }
-                finally
-                {
-                    mModuleMutex.ReleaseMutex();
-                }
+                mSerialPort.DiscardInBuffer();
             }
         }
 

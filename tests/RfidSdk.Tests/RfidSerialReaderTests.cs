@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
 using System.Threading;
+using System.Threading.Tasks;
 using RfidStandIn;
 using Xunit;
 
@@ -68,6 +70,22 @@ namespace RfidSdk.Tests
             Assert.True(mReader.AfreshIdentifyTag());
             Assert.Equal(EPC1, Hex(mReader.RfidIdentifySingleTag()));
             Assert.Equal(EPC2, Hex(mReader.RfidIdentifySingleTag()));
+
+            // A module whose reply has status 0 before the EPC: E4 0F 82 00 EPC1, checksum 76.
+            mModule.Stop();
+            using (SerialPort module = new SerialPort(Path.Combine(mDir, "B"), 115200))
+            {
+                module.ReadTimeout = 2000;
+                module.Open();
+                Task<byte[]> identify = Task.Run(() => mReader.RfidIdentifySingleTag());
+                for (int n = 0; n < 5; n++)
+                {
+                    module.ReadByte();
+                }
+                byte[] reply = Convert.FromHexString("E40F8200" + EPC1 + "76");
+                module.Write(reply, 0, reply.Length);
+                Assert.Equal(EPC1, Hex(identify.Result));
+            }
         }
 
         [Fact]
