@@ -577,7 +577,7 @@ namespace RfidSdk
         public int RfidStartInventory()
         {
             //开始轮询
-            //知道Beep开关状态，然后在执行Query
+            //知道工作方式，然后在执行Query
             int iStatus = 0;
             // System.Threading.Mutex is reentrant for the thread that owns it. So the nested query
             // and reset calls below take the same mutex again without blocking, and each release
@@ -588,12 +588,12 @@ namespace RfidSdk
                 {
                     // Parameter 0x00/0x70 is queried first. The code resets the reader and marks
                     // inventory started only when its first byte is not 1.
-                    byte[] beep_status = RfidQuerySingleParam(0x00, 0x70);
-                    if (beep_status == null)
+                    byte[] work_mode = RfidQuerySingleParam(0x00, 0x70);
+                    if (work_mode == null)
                     {
                         iStatus = -2;
                     }
-                    else if (beep_status[0] != 1)
+                    else if (work_mode[0] != 1)
                     {
                         RfidResetReader();
                         // start_inventory is volatile so the background receive thread sees this
