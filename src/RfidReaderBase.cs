@@ -436,7 +436,7 @@ namespace RfidSdk
                         byte[] recvBuf = RfidReceivedData((byte)EnCommand.RFID_COMMAND_RESET_DEVICE, 1000);
                         // Success needs the full reply: response header 0xE4, length 3, command
                         // 0x65 and status 0.
-                        if (recvBuf[0] == RFID_RESPONSE_HEADER && recvBuf[1] == 3 && recvBuf[2] == 0x65 && recvBuf[3] == 0x00)
+                        if (recvBuf[0] == RFID_RESPONSE_HEADER && recvBuf[1] == 3 && recvBuf[2] == (byte)EnCommand.RFID_COMMAND_RESET_DEVICE && recvBuf[3] == 0x00)
                         {
                             bStatus = true;
                         }
@@ -551,7 +551,7 @@ namespace RfidSdk
                         byte[] recvBuf = RfidReceivedData((byte)EnCommand.RFID_COMMAND_STOP_INVETORY, 1000);
                         // 0x1B is the checksum of the expected reply E4 03 FE 00. So this compares
                         // the whole four-byte reply body, not just the status.
-                        if (recvBuf != null && recvBuf[1] == 0x03 && recvBuf[2] == 0xFE && recvBuf[3] == 0x00 && recvBuf[4] == 0x1B)
+                        if (recvBuf != null && recvBuf[1] == 0x03 && recvBuf[2] == (byte)EnCommand.RFID_COMMAND_STOP_INVETORY && recvBuf[3] == 0x00 && recvBuf[4] == 0x1B)
                         {
                             bStatus = true;
                             start_inventory = false;
@@ -835,7 +835,7 @@ namespace RfidSdk
                     if (SendCmdData(bytes, i))
                     {
                         byte[] recvBuf = RfidReceivedData((byte)EnCommand.RFID_COMMAND_SET_MUTI_PARAM, 1000);
-                        if (recvBuf != null && recvBuf[1] == 3 && recvBuf[2] == 0x62 && recvBuf[3] == 0)
+                        if (recvBuf != null && recvBuf[1] == 3 && recvBuf[2] == (byte)EnCommand.RFID_COMMAND_SET_MUTI_PARAM && recvBuf[3] == 0)
                         {
                             bStatus = true;
                         }
@@ -1141,7 +1141,7 @@ namespace RfidSdk
 
         public bool TestWriteTag(byte[] tagdata)
         {
-            if (tagdata == null || tagdata.Length < 12)
+            if (tagdata == null || tagdata.Length < RFID_EPC_UNION_SIZE)
             {
                 return false;
             }
@@ -1170,7 +1170,7 @@ namespace RfidSdk
                         }
                         else if (recvBuf[1] >= 15)
                         {
-                            for (int index = 0; index < 12; index++)
+                            for (int index = 0; index < RFID_EPC_UNION_SIZE; index++)
                             {
                                 tagdata[index] = recvBuf[4 + index];
                             }
