@@ -871,10 +871,9 @@ namespace RfidSdk
                     mRfidParam.beep = recv_data[2];
                     mRfidParam.epcSize = recv_data[3];
                     mRfidParam.isEncrypt = recv_data[4];
-                    mRfidParam.usPassword = recv_data[5];
                     // The password comes big-endian from bytes 5 and 6, for example 0x12, 0x34
                     // gives 0x1234. RfidSetDevParams splits it back the same way.
-                    mRfidParam.usPassword = (ushort)((mRfidParam.usPassword << 8) | recv_data[6]);
+                    mRfidParam.usPassword = (ushort)((recv_data[5] << 8) | recv_data[6]);
                     mRfidParam.filterTime = recv_data[7];
                     mRfidParam.readMembank = recv_data[8];
                     recv_data = RfidQueryMutiParam(0, 0x70, 12);
