@@ -1195,7 +1195,7 @@ namespace RfidSdk
             // 255 is returned for a null or short input and for any send or reply failure.
             // Otherwise the value is the status byte of a length-3 reply.
             int status = 255;	//WR_ERR_CodeUnknown
-            byte oldCmd = 0;
+            byte sentCmd = 0;
             if (epcbytes == null)
             {
                 return 255;
@@ -1215,12 +1215,12 @@ namespace RfidSdk
                 bytes[i++] = (byte)EnCommand.RFID_COMMAND_WRITE_8BYTES_LOCK;
                 // The reply is matched against the command actually sent, the locking or
                 // non-locking variant.
-                oldCmd = (byte)EnCommand.RFID_COMMAND_WRITE_8BYTES_LOCK;
+                sentCmd = (byte)EnCommand.RFID_COMMAND_WRITE_8BYTES_LOCK;
             }
             else
             {
                 bytes[i++] = (byte)EnCommand.RFID_COMMAND_WRITE_8BYTES_NOLOCK;
-                oldCmd = (byte)EnCommand.RFID_COMMAND_WRITE_8BYTES_NOLOCK;
+                sentCmd = (byte)EnCommand.RFID_COMMAND_WRITE_8BYTES_NOLOCK;
             }
             for (j = 0; j < RFID_EPC_UNION_SIZE - 4; j++)
             {
@@ -1237,7 +1237,7 @@ namespace RfidSdk
                     RfidClearRecvBuf();
                     if (SendCmdData(bytes, i))
                     {
-                        byte[] recvBuf = RfidReceivedData(oldCmd, 1000);
+                        byte[] recvBuf = RfidReceivedData(sentCmd, 1000);
                         if (recvBuf != null && recvBuf[1] == 3)
                         {
                             status = recvBuf[3];
